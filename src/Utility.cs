@@ -763,6 +763,29 @@ namespace Lorrevo.EmailSync
             return item;
         }
 
+        /// <summary>
+        /// Runs the view on the profile's list and returns the first item it finds, or null.
+        /// </summary>
+        public static ListItem GetListItemByQuery(Profile profile, ClientContext context, string viewXml)
+        {
+            Web web = context.Site.OpenWebById(profile.SharePointListInfo.WebId);
+            List list = web.Lists.GetById(profile.SharePointListInfo.ListId);
+
+            CamlQuery camlQuery = new CamlQuery();
+            camlQuery.ViewXml = viewXml;
+
+            ListItemCollection items = list.GetItems(camlQuery);
+            context.Load(items);
+            context.ExecuteQuery();
+
+            if (items.Count > 0)
+            {
+                return items[0];
+            }
+
+            return null;
+        }
+
         public static Boolean FindMailItemInSPList(Profile profile, ClientContext context, string mailID)
         {
             if (profile == null || context == null || IsNullOrTrimEmpty(mailID))
