@@ -53,7 +53,11 @@ namespace Lorrevo.EmailSync
         {
             if (cookieContainer == null)
             {
-                string stsUrl = ConfigurationManager.AppSettings["MsOnlineStsUrl"] ?? DefaultStsUrl;
+                // Read from the program's configuration file itself: under Mono, a SOAP client
+                // replaces ConfigurationManager.AppSettings with the web configuration's.
+                ExeConfigurationFileMap map = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
+                KeyValueConfigurationElement setting = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).AppSettings.Settings["MsOnlineStsUrl"];
+                string stsUrl = setting == null ? DefaultStsUrl : setting.Value;
                 XElement request = new XElement(S + "Envelope",
                     new XElement(S + "Header",
                         new XElement(A + "Action", new XAttribute(S + "mustUnderstand", "1"), "http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Issue"),

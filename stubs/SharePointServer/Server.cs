@@ -248,8 +248,8 @@ namespace SharePointServer
             }
             string fedAuth = Guid.NewGuid().ToString("N");
             signIns[fedAuth] = site;
-            response.AppendCookie(new Cookie("FedAuth", fedAuth, "/"));
-            response.AppendCookie(new Cookie("rtFa", Guid.NewGuid().ToString("N"), "/"));
+            response.Headers.Add("Set-Cookie", "FedAuth=" + fedAuth + "; path=/");
+            response.Headers.Add("Set-Cookie", "rtFa=" + Guid.NewGuid().ToString("N") + "; path=/");
             return string.Empty;
         }
 
