@@ -27,7 +27,7 @@ namespace Lorrevo.EmailSync.Example
         public static void Main()
         {
             Application app = new Application();
-            Folder inbox = new Folder { EntryID = "inbox", StoreID = "store", Name = "Inbox" };
+            Folder inbox = new Folder { EntryID = "inbox", StoreID = "store" };
             app.Session.Folders.Add(inbox);
             MailItem first = NewMail("Budget: Q1", "<1@example.com>", new string('A', 44), "ann@example.com");
             first.Attachments.Add(new Attachment { FileName = "budget.xlsx", Content = Encoding.UTF8.GetBytes("figures") });

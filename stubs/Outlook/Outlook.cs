@@ -18,7 +18,6 @@ namespace Microsoft.Office.Interop.Outlook
 
     public enum OlMailRecipientType
     {
-        olOriginator = 0,
         olTo = 1,
         olCC = 2,
         olBCC = 3
@@ -26,7 +25,6 @@ namespace Microsoft.Office.Interop.Outlook
 
     public enum OlSaveAsType
     {
-        olTXT = 0,
         olMSGUnicode = 9
     }
 
@@ -60,7 +58,6 @@ namespace Microsoft.Office.Interop.Outlook
     {
         public string EntryID { get; set; }
         public string StoreID { get; set; }
-        public string Name { get; set; }
         public List<MailItem> Items { get; } = new List<MailItem>();
     }
 

@@ -19,14 +19,12 @@ namespace Microsoft.SharePoint.Client
     [Flags]
     public enum AddFieldOptions
     {
-        DefaultValue = 0,
         AddToAllContentTypes = 4,
         AddFieldCheckDisplayName = 32
     }
 
     public enum FileSystemObjectType
     {
-        File = 0,
         Folder = 1
     }
 
@@ -48,7 +46,7 @@ namespace Microsoft.SharePoint.Client
         public WebRequestExecutor WebRequestExecutor { get; internal set; }
     }
 
-    public class ClientContext : IDisposable
+    public class ClientContext
     {
         private readonly List<KeyValuePair<ClientObject, XElement>> actions = new List<KeyValuePair<ClientObject, XElement>>();
         private int pathCount;
@@ -135,10 +133,6 @@ namespace Microsoft.SharePoint.Client
             }
         }
 
-        public void Dispose()
-        {
-        }
-
         internal void Queue(ClientObject target, XElement action)
         {
             actions.Add(new KeyValuePair<ClientObject, XElement>(target, action));
@@ -191,7 +185,7 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
-    public class ClientObjectCollection<T> : ClientObject, IQueryable<T> where T : ClientObject
+    public abstract class ClientObjectCollection<T> : ClientObject, IQueryable<T> where T : ClientObject
     {
         protected readonly List<T> items = new List<T>();
 
@@ -219,6 +213,19 @@ namespace Microsoft.SharePoint.Client
         {
             return GetEnumerator();
         }
+
+        internal override void FromXml(XElement state)
+        {
+            items.Clear();
+            foreach (XElement childState in state.Elements())
+            {
+                T child = NewChild();
+                child.FromXml(childState);
+                items.Add(child);
+            }
+        }
+
+        internal abstract T NewChild();
 
         /// <summary>
         /// The loaded objects as a LINQ source that remembers its collection for LoadQuery.
@@ -365,15 +372,9 @@ namespace Microsoft.SharePoint.Client
             return field;
         }
 
-        internal override void FromXml(XElement state)
+        internal override Field NewChild()
         {
-            items.Clear();
-            foreach (XElement fieldState in state.Elements())
-            {
-                Field field = new Field(Context, null, Path);
-                field.FromXml(fieldState);
-                items.Add(field);
-            }
+            return new Field(Context, null, Path);
         }
     }
 
@@ -415,15 +416,9 @@ namespace Microsoft.SharePoint.Client
             this.listPath = listPath;
         }
 
-        internal override void FromXml(XElement state)
+        internal override ListItem NewChild()
         {
-            items.Clear();
-            foreach (XElement itemState in state.Elements())
-            {
-                ListItem item = new ListItem(Context, null, listPath);
-                item.FromXml(itemState);
-                items.Add(item);
-            }
+            return new ListItem(Context, null, listPath);
         }
     }
 
