@@ -36,6 +36,28 @@ namespace Lorrevo.EmailSync.Tests
             Assert.DoesNotContain(verbose, log);
             Assert.Contains("Error: " + error, errors);
             Assert.DoesNotContain(info, errors);
+
+            // A fresh application domain starts the log anew, which removes logs older than 30 days.
+            string old = Logger.LogFolderPath + @"\2000-01-01.log";
+            File.WriteAllText(old, "old");
+            File.SetCreationTime(old, DateTime.Now.AddDays(-31));
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-31));
+            AppDomain domain = AppDomain.CreateDomain("Logger", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("text", info);
+            domain.DoCallBack(LogAndClose);
+            AppDomain.Unload(domain);
+            Assert.False(File.Exists(old));
+            log = Site.LogText(Logger.LogFilePath);
+            Assert.Contains(info + " before Close", log);
+            Assert.DoesNotContain(info + " after Close", log);
+        }
+
+        static void LogAndClose()
+        {
+            string text = (string)AppDomain.CurrentDomain.GetData("text");
+            Logger.LogInfo(text + " before Close");
+            Logger.Close();
+            Logger.LogInfo(text + " after Close");
         }
 
         [Fact]
