@@ -20,11 +20,11 @@ namespace Lorrevo.EmailSync
         /// </summary>
         const string DefaultStsUrl = "https://login.microsoftonline.com/extSTS.srf";
 
-        static readonly XNamespace S = "http://www.w3.org/2003/05/soap-envelope";
-        static readonly XNamespace A = "http://www.w3.org/2005/08/addressing";
-        static readonly XNamespace O = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
-        static readonly XNamespace T = "http://schemas.xmlsoap.org/ws/2005/02/trust";
-        static readonly XNamespace P = "http://schemas.xmlsoap.org/ws/2004/09/policy";
+        static readonly XNamespace SoapEnvelopeNamespace = "http://www.w3.org/2003/05/soap-envelope";
+        static readonly XNamespace AddressingNamespace = "http://www.w3.org/2005/08/addressing";
+        static readonly XNamespace SecurityNamespace = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
+        static readonly XNamespace TrustNamespace = "http://schemas.xmlsoap.org/ws/2005/02/trust";
+        static readonly XNamespace PolicyNamespace = "http://schemas.xmlsoap.org/ws/2004/09/policy";
 
         readonly Uri siteUrl;
         readonly string userName;
@@ -58,25 +58,25 @@ namespace Lorrevo.EmailSync
                 ExeConfigurationFileMap map = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
                 KeyValueConfigurationElement setting = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).AppSettings.Settings["MsOnlineStsUrl"];
                 string stsUrl = setting == null ? DefaultStsUrl : setting.Value;
-                XElement request = new XElement(S + "Envelope",
-                    new XElement(S + "Header",
-                        new XElement(A + "Action", new XAttribute(S + "mustUnderstand", "1"), "http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Issue"),
-                        new XElement(A + "ReplyTo", new XElement(A + "Address", "http://www.w3.org/2005/08/addressing/anonymous")),
-                        new XElement(A + "To", new XAttribute(S + "mustUnderstand", "1"), stsUrl),
-                        new XElement(O + "Security", new XAttribute(S + "mustUnderstand", "1"),
-                            new XElement(O + "UsernameToken", new XElement(O + "Username", userName), new XElement(O + "Password", password)))),
-                    new XElement(S + "Body",
-                        new XElement(T + "RequestSecurityToken",
-                            new XElement(P + "AppliesTo", new XElement(A + "EndpointReference", new XElement(A + "Address", siteUrl.AbsoluteUri))),
-                            new XElement(T + "KeyType", "http://schemas.xmlsoap.org/ws/2005/05/identity/NoProofKey"),
-                            new XElement(T + "RequestType", "http://schemas.xmlsoap.org/ws/2005/02/trust/Issue"),
-                            new XElement(T + "TokenType", "urn:oasis:names:tc:SAML:1.0:assertion"))));
+                XElement request = new XElement(SoapEnvelopeNamespace + "Envelope",
+                    new XElement(SoapEnvelopeNamespace + "Header",
+                        new XElement(AddressingNamespace + "Action", new XAttribute(SoapEnvelopeNamespace + "mustUnderstand", "1"), "http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Issue"),
+                        new XElement(AddressingNamespace + "ReplyTo", new XElement(AddressingNamespace + "Address", "http://www.w3.org/2005/08/addressing/anonymous")),
+                        new XElement(AddressingNamespace + "To", new XAttribute(SoapEnvelopeNamespace + "mustUnderstand", "1"), stsUrl),
+                        new XElement(SecurityNamespace + "Security", new XAttribute(SoapEnvelopeNamespace + "mustUnderstand", "1"),
+                            new XElement(SecurityNamespace + "UsernameToken", new XElement(SecurityNamespace + "Username", userName), new XElement(SecurityNamespace + "Password", password)))),
+                    new XElement(SoapEnvelopeNamespace + "Body",
+                        new XElement(TrustNamespace + "RequestSecurityToken",
+                            new XElement(PolicyNamespace + "AppliesTo", new XElement(AddressingNamespace + "EndpointReference", new XElement(AddressingNamespace + "Address", siteUrl.AbsoluteUri))),
+                            new XElement(TrustNamespace + "KeyType", "http://schemas.xmlsoap.org/ws/2005/05/identity/NoProofKey"),
+                            new XElement(TrustNamespace + "RequestType", "http://schemas.xmlsoap.org/ws/2005/02/trust/Issue"),
+                            new XElement(TrustNamespace + "TokenType", "urn:oasis:names:tc:SAML:1.0:assertion"))));
 
                 XElement answer = XElement.Parse(Post(new Uri(stsUrl), request.ToString(SaveOptions.DisableFormatting), "application/soap+xml; charset=utf-8", null));
-                XElement token = answer.Descendants(O + "BinarySecurityToken").FirstOrDefault();
+                XElement token = answer.Descendants(SecurityNamespace + "BinarySecurityToken").FirstOrDefault();
                 if (token == null)
                 {
-                    throw new Exception("Sign-in to " + siteUrl + " was refused: " + answer.Descendants(S + "Text").Select(t => t.Value).FirstOrDefault());
+                    throw new Exception("Sign-in to " + siteUrl + " was refused: " + answer.Descendants(SoapEnvelopeNamespace + "Text").Select(t => t.Value).FirstOrDefault());
                 }
 
                 CookieContainer cookies = new CookieContainer();

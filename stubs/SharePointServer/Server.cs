@@ -265,10 +265,16 @@ namespace SharePointServer
             }
             else if (action.Name == "Update")
             {
+                // Every value is converted and checked before any is stored.
                 SPItem item = (SPItem)target;
+                SPItem changed = new SPItem { List = item.List };
                 foreach (XElement value in action.Elements("V"))
                 {
-                    SetValue(item, (string)value.Attribute("N"), value.Value);
+                    SetValue(changed, (string)value.Attribute("N"), value.Value);
+                }
+                foreach (KeyValuePair<string, object> value in changed.Values)
+                {
+                    item.Values[value.Key] = value.Value;
                 }
                 if (item.Id == 0)
                 {

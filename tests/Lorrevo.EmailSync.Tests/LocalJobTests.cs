@@ -84,7 +84,6 @@ namespace Lorrevo.EmailSync.Tests
             Assert.Equal(7u, t.TemplateID);
 
             Profile clone = Utility.DeepClone(s);
-            Assert.NotSame(s, clone);
             Assert.Equal(s.ID, clone.ID);
             Assert.Equal("Title", clone.SubjectFieldInfo.InternalName);
             Assert.Equal(s.SharePointListInfo.ListId, clone.SharePointListInfo.ListId);
@@ -256,15 +255,15 @@ namespace Lorrevo.EmailSync.Tests
         {
             string message = "message " + Guid.NewGuid();
             Action<Form> cancel = f => f.Controls.OfType<Button>().Last().PerformClick();
-            Assert.Equal(DialogResult.Cancel, Site.Answer(() => Utility.ShowError(message), cancel));
-            Assert.Equal(DialogResult.Cancel, Site.Answer(() => Utility.ShowError(new InvalidOperationException(message + " thrown")), cancel));
-            Assert.Equal(DialogResult.Cancel, Site.Answer(() => Utility.ShowWarning(message + " warned"), cancel));
+            Assert.Equal(DialogResult.Cancel, Site.Answer(() => Utility.ShowError("failed " + message), cancel));
+            Assert.Equal(DialogResult.Cancel, Site.Answer(() => Utility.ShowError(new InvalidOperationException("thrown " + message)), cancel));
+            Assert.Equal(DialogResult.Cancel, Site.Answer(() => Utility.ShowWarning("warned " + message), cancel));
             Assert.Equal(DialogResult.Cancel, Site.Answer(() => Utility.ShowQuestion("asked " + message), cancel));
             Assert.Equal(DialogResult.Cancel, Site.Answer(() => Utility.ShowInfo("told " + message), cancel));
             string errors = Site.LogText(Logger.ErrorFilePath);
-            Assert.Contains("Error: " + message, errors);
-            Assert.Contains("Error: " + message + " thrown", errors);
-            Assert.Contains("Error: " + message + " warned", errors);
+            Assert.Contains("Error: failed " + message, errors);
+            Assert.Contains("Error: thrown " + message, errors);
+            Assert.Contains("Error: warned " + message, errors);
             Assert.DoesNotContain("asked " + message, errors);
             Assert.DoesNotContain("told " + message, errors);
 

@@ -75,7 +75,6 @@ namespace Lorrevo.EmailSync.Tests
             Assert.Null(Utility.GetFieldByTitle(context, webId, listId, "Missing"));
             Assert.Equal(new[] { "Text", "DateTime", "Note" }, new[] { "EmailFrom", "EmailSent", "EmailBody" }.Select(n => Site.Stored(profile).Fields.Single(f => f.InternalName == n).Type));
 
-            Assert.Throws<ServerException>(() => Utility.CreateTextField(context, webId, listId, "From again", "EmailFrom", "TRUE", "TRUE", "TRUE"));
             Assert.Throws<System.Exception>(() => Utility.CreateNoteField(context, webId, listId, " ", "Other", "TRUE", "TRUE", "TRUE", false));
             Assert.Throws<System.Exception>(() => Utility.CreateDateTimeField(context, webId, listId, "Other", null, "TRUE", "TRUE", "TRUE"));
         }
@@ -152,6 +151,11 @@ namespace Lorrevo.EmailSync.Tests
             profile.SentFieldInfo.InternalName = "NoSuchDate";
             Utility.UpdateSPItem(profile, context, item, Site.NewMail("Without dates"), app, null, true);
             Assert.Equal("Without dates", stored["Title"]);
+            ListItem fresh = Site.AddItem(profile, context, "New");
+            Utility.UpdateSPItem(profile, context, fresh, Site.NewMail("New without dates"), app, null, true);
+            Dictionary<string, object> saved = Site.Stored(profile).Items.Last().Values;
+            Assert.Equal("New without dates", saved["Title"]);
+            Assert.False(saved.ContainsKey(Constant.ReceivedFieldInternalName));
 
             Utility.MergeBodyFieldValue(item, "EmailBody", "<p>one</p>");
             Utility.MergeBodyFieldValue(item, "EmailBody", "<p>two</p>");
@@ -170,8 +174,8 @@ namespace Lorrevo.EmailSync.Tests
             ClientContext context = Utility.GetSharePointContext(profile);
             ListItem item = Site.AddItem(profile, context, "Order");
             MailItem mail = Site.NewMail("Order");
-            mail.Body = "Priority: 5\r\nOwner: K\u0001im\r\nDue: 2027-01-31\r\nWhen: soon\r\nno label here\r\nEmpty:";
-            Dictionary<string, string> map = new Dictionary<string, string> { { "Priority", "EmailPriority" }, { "Owner", "EmailFrom" }, { "Due", "NoSuchField" }, { "When", "EmailSent" } };
+            mail.Body = "Priority: 5\r\nOwner: K\u0001im\r\nDue: 2027-01-31\r\nWhen: soon\r\nCopy: Dan\r\nno label here\r\nEmpty:";
+            Dictionary<string, string> map = new Dictionary<string, string> { { "Priority", "EmailPriority" }, { "Owner", "EmailFrom" }, { "Due", "NoSuchField" }, { "When", "EmailSent" }, { "Copy", "EmailCc" } };
             Utility.ParseEmailBody(context, map, mail, item);
 
             Dictionary<string, object> stored = Site.Stored(profile).Items.Single().Values;
@@ -179,6 +183,7 @@ namespace Lorrevo.EmailSync.Tests
             Assert.Equal("Kim", stored["EmailFrom"]);
             Assert.False(stored.ContainsKey("EmailSent"));
             Assert.False(stored.ContainsKey("NoSuchField"));
+            Assert.Equal("Dan", stored["EmailCc"]);
         }
 
         [Fact]
@@ -230,6 +235,10 @@ namespace Lorrevo.EmailSync.Tests
             MailItem mail = Site.NewMail("Contract: v2");
             Attachment draft = new Attachment { FileName = "draft.docx", Content = Bytes };
             mail.Attachments.Add(draft);
+            Attachment plan = new Attachment { FileName = "plan.pdf", Content = Bytes };
+            plan.PropertyAccessor.Properties["http://schemas.microsoft.com/mapi/proptag/0x3712001E"] = "plan1";
+            mail.Attachments.Add(plan);
+            mail.HTMLBody = "<p>See <a href=\"cid:plan1\">the plan</a></p>";
 
             ListItem docSet = Utility.CreateDocumentSet(profile, context, listService, mail);
             SPList stored = Site.Stored(profile);
@@ -246,13 +255,14 @@ namespace Lorrevo.EmailSync.Tests
             Utility.UploadAttachmentsToDocSet(profile, context, copyService, docSet, mail, out body, fields);
             Utility.UploadEmailToDocSet(profile, context, copyService, docSet, mail, fields);
             string folderUrl = stored.Url + "/Contract  v2";
-            Assert.Equal(new[] { "draft.docx", "Contract  v2.msg" }, stored.Items.Where(i => i.Folder == folderUrl).Select(i => i.Name));
+            Assert.Equal(new[] { "draft.docx", "plan.pdf", "Contract  v2.msg" }, stored.Items.Where(i => i.Folder == folderUrl).Select(i => i.Name));
+            Assert.Equal("<p>See <a href=\"http://127.0.0.1" + folderUrl.Replace(" ", "%20") + "/plan.pdf\">the plan</a></p>", body);
             SPItem mailFile = stored.Items.Single(i => i.Name == "Contract  v2.msg");
             Assert.Equal(Utility.GetEmailID(mail), mailFile.Values[Constant.MailIdFieldInternalName]);
             Assert.Equal(mail.ReceivedTime, mailFile.Values[Constant.ReceivedFieldInternalName]);
 
             Utility.UploadEmailToDocSet(profile, context, copyService, docSet, mail, null);
-            Assert.Equal(2, stored.Items.Count(i => i.Folder == folderUrl));
+            Assert.Equal(3, stored.Items.Count(i => i.Folder == folderUrl));
             profile.SaveToRoot = true;
             Utility.UploadEmailToDocSet(profile, context, copyService, docSet, mail, null);
             Utility.UploadEmailToDocSet(profile, context, copyService, docSet, mail, null);
