@@ -37,7 +37,7 @@ namespace Lorrevo.EmailSync
             true,  true,  false, true,  true,  true,  true,  true,  true,  true,  // 90 - 99
             true,  true,  true,  true,  true,  true,  true,  true,  true,  true,  // 100 - 109
             true,  true,  true,  true,  true,  true,  true,  true,  true,  true,  // 110 - 119
-            true,  true,  true,  true,  true,  true,  true,  false, false, false, // 120 - 129
+            true,  true,  true,  true,  false, true,  true,  false, false, false, // 120 - 129
             false, false, false, false, false, false, false, false, false, false, // 130 - 139
             false, false, false, false, false, false, false, false, false, false, // 140 - 149
             false, false, false, false, false, false, false, false, false, false  // 150 - 159
@@ -1516,11 +1516,11 @@ namespace Lorrevo.EmailSync
                 string urlPrefix = uri.Scheme + @"://" + uri.Host;
                 string destinationUrl = Uri.EscapeUriString(urlPrefix + listRootFolderRelativeUrl + @"/" + relativeFolderUrl + newFileName);
 
-                string fileToCheckLocation = listRootFolderRelativeUrl + @"/" + newFileName;
+                string fileToCheckLocation = listRootFolderRelativeUrl + @"/" + relativeFolderUrl + newFileName;
                 if ((isEmailFile && SharePointFileExists(profile, context, fileToCheckLocation)) ||
                     (!isEmailFile && !profile.OverWrite && SharePointFileExists(profile, context, fileToCheckLocation)))
                 {
-                    destinationUrl = urlPrefix + listRootFolderRelativeUrl + @"/" + Utility.CreateUniqueFileName(Path.GetFileNameWithoutExtension(newFileName), fileInfo.Extension);
+                    destinationUrl = urlPrefix + listRootFolderRelativeUrl + @"/" + relativeFolderUrl + Utility.CreateUniqueFileName(Path.GetFileNameWithoutExtension(newFileName), fileInfo.Extension);
                 }
 
                 string[] destinationUrls = { destinationUrl };

@@ -118,7 +118,7 @@ namespace Lorrevo.EmailSync.Tests
         [Fact]
         public void Names()
         {
-            Assert.Equal("a(b)[c] d.txt", Utility.SanitizeFileName("a<b>{c}:d.txt"));
+            Assert.Equal("a(b)[c] d e.txt", Utility.SanitizeFileName("a<b>{c}:d|e.txt"));
             Assert.Equal("report v2 final.docx", Utility.SanitizeFileName(" report.v2.final.docx "));
             Assert.Equal(new string('x', 76) + ".txt", Utility.SanitizeFileName(new string('x', 100) + ".txt"));
             Assert.Equal("abc.verylonge", Utility.SanitizeFileName("abc.verylongextension", 80));

@@ -262,12 +262,12 @@ namespace Lorrevo.EmailSync.Tests
             Assert.Equal(mail.ReceivedTime, mailFile.Values[Constant.ReceivedFieldInternalName]);
 
             Utility.UploadEmailToDocSet(profile, context, copyService, docSet, mail, null);
-            Assert.Equal(3, stored.Items.Count(i => i.Folder == folderUrl));
+            Assert.Single(stored.Items, i => i.Folder == folderUrl && i.Name.StartsWith("Contract  v2_"));
             profile.SaveToRoot = true;
             Utility.UploadEmailToDocSet(profile, context, copyService, docSet, mail, null);
             Utility.UploadEmailToDocSet(profile, context, copyService, docSet, mail, null);
             Assert.Single(stored.Items, i => i.Folder == stored.Url && i.Name == "Contract  v2.msg");
-            Assert.Single(stored.Items, i => i.IsFile && i.Name.StartsWith("Contract  v2_"));
+            Assert.Single(stored.Items, i => i.Folder == stored.Url && i.IsFile && i.Name.StartsWith("Contract  v2_"));
 
             profile.SaveToRoot = false;
             stored.Items.Remove(folder);
