@@ -46,6 +46,11 @@ namespace Lorrevo.EmailSync
         private static DateTime fileDate;
 
         /// <summary>
+        /// Lets one thread at a time roll over to new files and write to them.
+        /// </summary>
+        private static readonly object fileLock = new object();
+
+        /// <summary>
         /// Static constructor to trigger creation of log files if 
         /// not yet done.
         /// </summary>
@@ -170,21 +175,24 @@ namespace Lorrevo.EmailSync
         {
             try
             {
-                // Rolls over to a new pair of files when the calendar day changes; comparing both
-                // year and day of year keeps, say, 1 January of next year from matching 1 January
-                // of this one.
-                if (DateTime.Now.Year != fileDate.Year ||
-                    DateTime.Now.DayOfYear != fileDate.DayOfYear)
+                lock (fileLock)
                 {
-                    CreateLogFile();
-                }
+                    // Rolls over to a new pair of files when the calendar day changes; comparing both
+                    // year and day of year keeps, say, 1 January of next year from matching 1 January
+                    // of this one.
+                    if (DateTime.Now.Year != fileDate.Year ||
+                        DateTime.Now.DayOfYear != fileDate.DayOfYear)
+                    {
+                        CreateLogFile();
+                    }
 
-                StringBuilder sb = new StringBuilder();
-                sb.Append(DateTime.Now.ToString()).Append(" - ").Append(message);
-                logWriter.WriteLine(sb.ToString());
-                // Flushing after every line keeps the file current if the process ends without
-                // Close being called.
-                logWriter.Flush();
+                    StringBuilder sb = new StringBuilder();
+                    sb.Append(DateTime.Now.ToString()).Append(" - ").Append(message);
+                    logWriter.WriteLine(sb.ToString());
+                    // Flushing after every line keeps the file current if the process ends without
+                    // Close being called.
+                    logWriter.Flush();
+                }
             }
             catch { }
         }
@@ -197,16 +205,19 @@ namespace Lorrevo.EmailSync
         {
             try
             {
-                if (DateTime.Now.Year != fileDate.Year ||
-                    DateTime.Now.DayOfYear != fileDate.DayOfYear)
+                lock (fileLock)
                 {
-                    CreateLogFile();
-                }
+                    if (DateTime.Now.Year != fileDate.Year ||
+                        DateTime.Now.DayOfYear != fileDate.DayOfYear)
+                    {
+                        CreateLogFile();
+                    }
 
-                StringBuilder sb = new StringBuilder();
-                sb.Append(DateTime.Now.ToString()).Append(" - ").Append(message);
-                errorWriter.WriteLine(sb.ToString());
-                errorWriter.Flush();
+                    StringBuilder sb = new StringBuilder();
+                    sb.Append(DateTime.Now.ToString()).Append(" - ").Append(message);
+                    errorWriter.WriteLine(sb.ToString());
+                    errorWriter.Flush();
+                }
             }
             catch { }
 

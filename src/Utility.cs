@@ -583,7 +583,7 @@ namespace Lorrevo.EmailSync
                 return false;
             }
 
-            string regExp = @"\<img.+?src=""cid:" + contentID + @""".+?\>";
+            string regExp = @"\<img.+?src=""cid:" + Regex.Escape(contentID) + @""".+?\>";
             Match match = Regex.Match(htmlBody, regExp, RegexOptions.CultureInvariant | RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
             return match.Success;
@@ -1159,10 +1159,27 @@ namespace Lorrevo.EmailSync
         /// <param name="mailItem"></param>
         public static void UpdateSPItem(Profile profile, ClientContext context, ListItem item, MailItem mailItem, Application outlookApp, List<Lorrevo.EmailSync.SPCopySvc.FieldInformation> fileFieldInfoList, bool isToSave)
         {
+            int fileFieldInfoCount = fileFieldInfoList == null ? 0 : fileFieldInfoList.Count;
+            Dictionary<string, object> fieldValues = item == null ? null : new Dictionary<string, object>(item.FieldValues);
+
             bool tryWithUpdateDate = Utility.TryUpdateSPItem(profile, context, item, mailItem, outlookApp, fileFieldInfoList, isToSave, true);
 
             if (!tryWithUpdateDate)
             {
+                //retry from the field values and file fields that the item had before the first try
+                if (fileFieldInfoList != null)
+                {
+                    fileFieldInfoList.RemoveRange(fileFieldInfoCount, fileFieldInfoList.Count - fileFieldInfoCount);
+                }
+                if (item != null)
+                {
+                    item.FieldValues.Clear();
+                    foreach (KeyValuePair<string, object> fieldValue in fieldValues)
+                    {
+                        item.FieldValues.Add(fieldValue.Key, fieldValue.Value);
+                    }
+                }
+
                 Utility.TryUpdateSPItem(profile, context, item, mailItem, outlookApp, fileFieldInfoList, isToSave, false);
             }
         }
@@ -1335,7 +1352,7 @@ namespace Lorrevo.EmailSync
                     {
                         string newIgmUrl = @"""" + profile.SharePointWebUrl.TrimEnd(new char[] { '/' }) + @"/" + itemAttachmentUrl + @"""";
                         string oldIgmUrl = @"""cid:" + contentID + @"""";
-                        emailBody = Regex.Replace(emailBody, oldIgmUrl, newIgmUrl, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                        emailBody = Regex.Replace(emailBody, Regex.Escape(oldIgmUrl), newIgmUrl.Replace("$", "$$"), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                     }
                 }
             }
@@ -1387,7 +1404,7 @@ namespace Lorrevo.EmailSync
                     {
                         string newIgmUrl = @"""" + itemAttachmentUrl + @"""";
                         string oldIgmUrl = @"""" + @"cid:" + contentID + @"""";
-                        emailBody = Regex.Replace(emailBody, oldIgmUrl, newIgmUrl, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                        emailBody = Regex.Replace(emailBody, Regex.Escape(oldIgmUrl), newIgmUrl.Replace("$", "$$"), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                     }
                 }
             }
@@ -1734,7 +1751,7 @@ namespace Lorrevo.EmailSync
         /// <summary>
         ///  Display help in a browser
         /// </summary>
-        public static void StartBrowser(Process process, string url)
+        public static void StartBrowser(ref Process process, string url)
         {
             try
             {

@@ -271,7 +271,8 @@ namespace Lorrevo.EmailSync.Tests
             string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("IEXPLORE_LOG", visited);
             Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/browser")) + ":" + path);
-            Utility.StartBrowser(null, "http://127.0.0.1:8383/help");
+            System.Diagnostics.Process browser = null;
+            Utility.StartBrowser(ref browser, "http://127.0.0.1:8383/help");
             Environment.SetEnvironmentVariable("PATH", path);
             for (int i = 0; i < 50 && Site.LogText(visited).Length == 0; i++)
             {
