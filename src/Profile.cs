@@ -6,10 +6,9 @@ namespace Lorrevo.EmailSync
     /// A sync profile: mail folders to read, target site and list, per-field column mappings,
     /// sign-in details, schedule, and which message parts to save.
     /// </summary>
-    public class Profile : object
+    public class Profile
     {
         public Profile()
-            : base()
         {
             // A fresh GUID per instance, so two new profiles never share an ID until Copy
             // overwrites one with the other's.

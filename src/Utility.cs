@@ -100,9 +100,7 @@ namespace Lorrevo.EmailSync
 
                 string extension = Path.GetExtension(name).Trim();
 
-                string returnFileName = TruncateFileName(fileNameWithoutExtension, extension, maxSize);
-
-                return returnFileName;
+                return TruncateFileName(fileNameWithoutExtension, extension, maxSize);
             }
             catch (Exception exp)
             {
@@ -225,9 +223,7 @@ namespace Lorrevo.EmailSync
                     }
                 }
 
-                string name = fileNameWithoutExtension + "_" + Guid.NewGuid().ToString("N") + extension;
-
-                return name;
+                return fileNameWithoutExtension + "_" + Guid.NewGuid().ToString("N") + extension;
             }
             catch (Exception exp)
             {
@@ -425,8 +421,7 @@ namespace Lorrevo.EmailSync
 
             if (threadIndex.Length > 44)
             {
-                string header = threadIndex.Substring(0, 44);
-                return header.Trim();
+                return threadIndex.Substring(0, 44).Trim();
             }
 
             return threadIndex.Trim();
@@ -469,8 +464,7 @@ namespace Lorrevo.EmailSync
                     string dateString = File.ReadAllText(lastSyncFile);
                     if (!IsNullOrTrimEmpty(dateString))
                     {
-                        DateTime lastSync = DateTime.Parse(dateString);
-                        return lastSync;
+                        return DateTime.Parse(dateString);
                     }
                     else
                     {
@@ -533,9 +527,7 @@ namespace Lorrevo.EmailSync
                 return null;
             }
 
-            Microsoft.Office.Interop.Outlook.Folder folder = app.Session.GetFolderFromID(profile.OutlookFolderInfo.EntryID, profile.OutlookFolderInfo.StoreID) as Microsoft.Office.Interop.Outlook.Folder;
-
-            return folder;
+            return app.Session.GetFolderFromID(profile.OutlookFolderInfo.EntryID, profile.OutlookFolderInfo.StoreID) as Microsoft.Office.Interop.Outlook.Folder;
         }
 
         public static Microsoft.Office.Interop.Outlook.Folder GetOutlookSentFolder(Profile profile, Microsoft.Office.Interop.Outlook.Application app)
@@ -550,9 +542,7 @@ namespace Lorrevo.EmailSync
                 return null;
             }
 
-            Microsoft.Office.Interop.Outlook.Folder folder = app.Session.GetFolderFromID(profile.OutlookSentFolderInfo.EntryID, profile.OutlookSentFolderInfo.StoreID) as Microsoft.Office.Interop.Outlook.Folder;
-
-            return folder;
+            return app.Session.GetFolderFromID(profile.OutlookSentFolderInfo.EntryID, profile.OutlookSentFolderInfo.StoreID) as Microsoft.Office.Interop.Outlook.Folder;
         }
 
         public static string GetAttachmentContentID(Attachment attachment)
@@ -560,8 +550,7 @@ namespace Lorrevo.EmailSync
             try
             {
                 PropertyAccessor pa = attachment.PropertyAccessor;
-                string contentID = pa.GetProperty(PR_ATTACH_CONTENT_ID) as string;
-                return contentID;
+                return pa.GetProperty(PR_ATTACH_CONTENT_ID) as string;
             }
             catch (Exception exp)
             {
@@ -686,7 +675,6 @@ namespace Lorrevo.EmailSync
                 return null;
             }
 
-            string isoReceivedTime = CreateISO8601DateTimeFromSystemDateTime(receivedTime);
             DateTime receivedTime90days = receivedTime.AddDays(-90).Date;
             string isoReceivedTime90days = CreateISO8601DateTimeFromSystemDateTime(receivedTime90days);
             string isoNow = CreateISO8601DateTimeFromSystemDateTime(DateTime.Now);
@@ -718,7 +706,6 @@ namespace Lorrevo.EmailSync
                 return null;
             }
 
-            string isoReceivedTime = CreateISO8601DateTimeFromSystemDateTime(receivedTime);
             DateTime receivedTime90days = receivedTime.AddDays(-90).Date;
             string isoReceivedTime90days = CreateISO8601DateTimeFromSystemDateTime(receivedTime90days);
             string isoNow = CreateISO8601DateTimeFromSystemDateTime(DateTime.Now);
@@ -758,9 +745,7 @@ namespace Lorrevo.EmailSync
 
             sbCamlQuery.Append(@"</Where></Query></View>");
 
-            ListItem item = GetListItemByQuery(profile, context, sbCamlQuery.ToString());
-
-            return item;
+            return GetListItemByQuery(profile, context, sbCamlQuery.ToString());
         }
 
         /// <summary>
@@ -893,20 +878,9 @@ namespace Lorrevo.EmailSync
             }
 
 
-            if (item.FieldValues.Keys.Contains(fieldInternalName))
-            {
-                string oldValue = item[fieldInternalName] as string;
+            item[fieldInternalName] = newValue;
 
-                item[fieldInternalName] = newValue;
-
-                Logger.LogVerbose("Set field: " + item.Id + "," + fieldInternalName + " to new value: " + newValue);
-            }
-            else
-            {
-                item[fieldInternalName] = newValue;
-
-                Logger.LogVerbose("Set field: " + item.Id + "," + fieldInternalName + " to new value: " + newValue);
-            }
+            Logger.LogVerbose("Set field: " + item.Id + "," + fieldInternalName + " to new value: " + newValue);
 
             if (fileFieldInfoList != null)
             {
@@ -1047,12 +1021,12 @@ namespace Lorrevo.EmailSync
 
                 item[fieldInternalName] = sbMailId.ToString();
 
-                Logger.LogVerbose("Set field: " + item.Id + "," + fieldInternalName + " to new value: " + newId.ToString());
+                Logger.LogVerbose("Set field: " + item.Id + "," + fieldInternalName + " to new value: " + newId);
             }
             else
             {
                 item[fieldInternalName] = newId;
-                Logger.LogVerbose("Set field: " + item.Id + "," + fieldInternalName + " to new value: " + newId.ToString());
+                Logger.LogVerbose("Set field: " + item.Id + "," + fieldInternalName + " to new value: " + newId);
             }
 
             if (fileFieldInfoList != null)
@@ -1095,38 +1069,33 @@ namespace Lorrevo.EmailSync
                 }
             }
 
-            string strTo = sbTo.ToString().TrimEnd(new char[] { ' ' });
-            string strTo2 = strTo.TrimEnd(new char[] { ';' });
+            string strTo = sbTo.ToString().TrimEnd(new char[] { ' ' }).TrimEnd(new char[] { ';' });
 
-            string strCc = sbCc.ToString().TrimEnd(new char[] { ' ' });
-            string strCc2 = strCc.TrimEnd(new char[] { ';' });
+            string strCc = sbCc.ToString().TrimEnd(new char[] { ' ' }).TrimEnd(new char[] { ';' });
 
-            string strBcc = sbBcc.ToString().TrimEnd(new char[] { ' ' });
-            string strBcc2 = strBcc.TrimEnd(new char[] { ';' });
+            string strBcc = sbBcc.ToString().TrimEnd(new char[] { ' ' }).TrimEnd(new char[] { ';' });
 
             StringBuilder sbSimpleHeader = new StringBuilder();
 
             sbSimpleHeader.Append("<div><span style='font-family: \"Arial\",\"sans-serif\"; font-size: 11px;'>From: " +
                 mailItem.SenderName + " [mailto:" + GetSenderSMTPAddress(mailItem, outlookApp) + "]</span></div>");
 
-            StringBuilder sbSentDateTime = sbSimpleHeader.Append("<div><span style='font-family: \"Arial\",\"sans-serif\"; font-size: 11px;'>Sent: ");
+            sbSimpleHeader.Append("<div><span style='font-family: \"Arial\",\"sans-serif\"; font-size: 11px;'>Sent: ");
 
-            DateTime sentTime = mailItem.SentOn;
-
-            sbSentDateTime.Append(sentTime.ToString(@"f") + @"   ");
+            sbSimpleHeader.Append(mailItem.SentOn.ToString(@"f") + @"   ");
 
             sbSimpleHeader.Append("</span></div>");
 
-            sbSimpleHeader.Append("<div><span style='font-family: \"Arial\",\"sans-serif\"; font-size: 11px;'>To: " + strTo2 + @"   " + "</span></div>");
+            sbSimpleHeader.Append("<div><span style='font-family: \"Arial\",\"sans-serif\"; font-size: 11px;'>To: " + strTo + @"   " + "</span></div>");
 
-            if (!IsNullOrTrimEmpty(strCc2))
+            if (!IsNullOrTrimEmpty(strCc))
             {
-                sbSimpleHeader.Append("<div><span style='font-family: \"Arial\",\"sans-serif\"; font-size: 11px;'>Cc: " + strCc2 + "   " + "</span></div>");
+                sbSimpleHeader.Append("<div><span style='font-family: \"Arial\",\"sans-serif\"; font-size: 11px;'>Cc: " + strCc + "   " + "</span></div>");
             }
 
-            if (!IsNullOrTrimEmpty(strBcc2))
+            if (!IsNullOrTrimEmpty(strBcc))
             {
-                sbSimpleHeader.Append("<div><span style='font-family: \"Arial\",\"sans-serif\"; font-size: 11px;'>Bcc: " + strBcc2 + "   " + "</span></div>");
+                sbSimpleHeader.Append("<div><span style='font-family: \"Arial\",\"sans-serif\"; font-size: 11px;'>Bcc: " + strBcc + "   " + "</span></div>");
             }
 
             sbSimpleHeader.Append("<div><span style='font-family: \"Arial\",\"sans-serif\"; font-size: 11px;'>Subject: " + mailItem.Subject + "</span></div>");
@@ -1699,9 +1668,7 @@ namespace Lorrevo.EmailSync
         public static DialogResult ShowError(string message)
         {
             Logger.LogError(message);
-            DialogResult result = MessageBox.Show(message, Constant.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Error);
-
-            return result;
+            return MessageBox.Show(message, Constant.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Error);
         }
 
         /// <summary>
@@ -1710,9 +1677,7 @@ namespace Lorrevo.EmailSync
         public static DialogResult ShowError(Exception expt)
         {
             Logger.LogError(expt.Message + expt.StackTrace);
-            DialogResult result = MessageBox.Show(expt.Message, Constant.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Error);
-
-            return result;
+            return MessageBox.Show(expt.Message, Constant.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Error);
         }
 
         /// <summary>
@@ -1721,9 +1686,7 @@ namespace Lorrevo.EmailSync
         public static DialogResult ShowWarning(string message)
         {
             Logger.LogError(message);
-            DialogResult result = MessageBox.Show(message, Constant.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
-
-            return result;
+            return MessageBox.Show(message, Constant.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
         }
 
         /// <summary>
@@ -1731,9 +1694,7 @@ namespace Lorrevo.EmailSync
         /// </summary>
         public static DialogResult ShowQuestion(string message)
         {
-            DialogResult result = MessageBox.Show(message, Constant.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
-
-            return result;
+            return MessageBox.Show(message, Constant.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
         }
 
         /// <summary>
@@ -1743,9 +1704,7 @@ namespace Lorrevo.EmailSync
         /// <returns></returns>
         public static DialogResult ShowInfo(string message)
         {
-            DialogResult result = MessageBox.Show(message, Constant.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Information);
-
-            return result;
+            return MessageBox.Show(message, Constant.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Information);
         }
 
         /// <summary>
@@ -1775,8 +1734,7 @@ namespace Lorrevo.EmailSync
 
             if (emailBody.Length > MaxEmailSize)
             {
-                string truncatedBody = emailBody.Substring(0, MaxEmailSize);
-                return truncatedBody;
+                return emailBody.Substring(0, MaxEmailSize);
             }
 
             return emailBody;
@@ -1909,15 +1867,11 @@ namespace Lorrevo.EmailSync
                 string messageId = mailItem.PropertyAccessor.GetProperty(Constant.PrInternetMessageId) as string;
                 if (!string.IsNullOrEmpty(messageId))
                 {
-                    string trimmed = messageId.Trim();
-                    string trimmedStart = trimmed.TrimStart('<');
-                    string returnedId = trimmedStart.TrimEnd('>');
-                    return returnedId;
+                    return messageId.Trim().TrimStart('<').TrimEnd('>');
                 }
                 else
                 {
-                    string id = mailItem.SentOn.Ticks.ToString();
-                    return id;
+                    return mailItem.SentOn.Ticks.ToString();
                 }
             }
             catch (Exception exp)
@@ -2000,14 +1954,12 @@ namespace Lorrevo.EmailSync
         {
             try
             {
-                string xmlUpdateBatch = string.Empty;
-
                 StringBuilder sbBatch = new StringBuilder(@"<Batch OnError=""Continue""><Method ID=""1"" Cmd=""Update""><Field Name=""ID"">");
                 sbBatch.Append(@"{0}</Field><Field Name=""" + Constant.LastRefreshFieldName + @""">");
                 sbBatch.Append(@"{1}</Field></Method></Batch>");
 
                 string timeStamp = Utility.CreateISO8601DateTimeFromSystemDateTime(System.DateTime.Now + TimeSpan.FromDays(1));
-                xmlUpdateBatch = string.Format(sbBatch.ToString(), docSetId, timeStamp);
+                string xmlUpdateBatch = string.Format(sbBatch.ToString(), docSetId, timeStamp);
 
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(xmlUpdateBatch);
