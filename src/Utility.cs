@@ -267,10 +267,10 @@ namespace Lorrevo.EmailSync
                            where f.InternalName == fieldInternalName
                            select f;
 
-            var everything = context.LoadQuery(expField);
+            var matchingFields = context.LoadQuery(expField);
             context.ExecuteQuery();
 
-            if (everything.Count() == 0)
+            if (matchingFields.Count() == 0)
             {
                 return null;
             }
@@ -292,10 +292,10 @@ namespace Lorrevo.EmailSync
                            where f.Title == fieldName
                            select f;
 
-            var everything = context.LoadQuery(expField);
+            var matchingFields = context.LoadQuery(expField);
             context.ExecuteQuery();
 
-            if (everything.Count() == 0)
+            if (matchingFields.Count() == 0)
             {
                 return null;
             }
@@ -333,15 +333,15 @@ namespace Lorrevo.EmailSync
                 schemaXml = String.Format(@"<Field Type=""Note"" Name=""{0}"" ShowInNewForm=""{1}"" ShowInEditForm=""{2}"" ShowInDisplayForm=""{3}"" RichTextMode=""Compatible""/>", internalName, showInNewForm, showInEditForm, showInDisplayForm);
             }
 
-            Field dateField = list.Fields.AddFieldAsXml(schemaXml, false, AddFieldOptions.AddToAllContentTypes | AddFieldOptions.AddFieldCheckDisplayName);
-            dateField.Title = name;
-            dateField.Update();
+            Field noteField = list.Fields.AddFieldAsXml(schemaXml, false, AddFieldOptions.AddToAllContentTypes | AddFieldOptions.AddFieldCheckDisplayName);
+            noteField.Title = name;
+            noteField.Update();
 
-            context.Load(dateField, editedField => editedField.Id, editedField => editedField.Title, editedField => editedField.InternalName);
+            context.Load(noteField, editedField => editedField.Id, editedField => editedField.Title, editedField => editedField.InternalName);
 
             context.ExecuteQuery();
 
-            return dateField;
+            return noteField;
         }
 
         public static Field CreateTextField(ClientContext context, Guid webId, Guid listId, string name, string internalName, string showInNewForm, string showInEditForm, string showInDisplayForm)
@@ -361,15 +361,15 @@ namespace Lorrevo.EmailSync
 
             string schemaXml = String.Format(@"<Field Type=""Text"" Name=""{0}"" ShowInNewForm=""{1}"" ShowInEditForm=""{2}"" ShowInDisplayForm=""{3}"" />", internalName, showInNewForm, showInEditForm, showInDisplayForm);
 
-            Field dateField = list.Fields.AddFieldAsXml(schemaXml, false, AddFieldOptions.AddToAllContentTypes | AddFieldOptions.AddFieldCheckDisplayName);
-            dateField.Title = name;
-            dateField.Update();
+            Field textField = list.Fields.AddFieldAsXml(schemaXml, false, AddFieldOptions.AddToAllContentTypes | AddFieldOptions.AddFieldCheckDisplayName);
+            textField.Title = name;
+            textField.Update();
 
-            context.Load(dateField, editedField => editedField.Id, editedField => editedField.Title, editedField => editedField.InternalName);
+            context.Load(textField, editedField => editedField.Id, editedField => editedField.Title, editedField => editedField.InternalName);
 
             context.ExecuteQuery();
 
-            return dateField;
+            return textField;
         }
 
         public static Field CreateDateTimeField(ClientContext context, Guid webId, Guid listId, string name, string internalName, string showInNewForm, string showInEditForm, string showInDisplayForm)
@@ -1319,9 +1319,9 @@ namespace Lorrevo.EmailSync
                     //replace html image source with filepath after the upload
                     if (!string.IsNullOrEmpty(itemAttachmentUrl) && !string.IsNullOrEmpty(contentID))
                     {
-                        string newIgmUrl = @"""" + profile.SharePointWebUrl.TrimEnd(new char[] { '/' }) + @"/" + itemAttachmentUrl + @"""";
-                        string oldIgmUrl = @"""cid:" + contentID + @"""";
-                        emailBody = Regex.Replace(emailBody, Regex.Escape(oldIgmUrl), newIgmUrl.Replace("$", "$$"), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                        string newImgUrl = @"""" + profile.SharePointWebUrl.TrimEnd(new char[] { '/' }) + @"/" + itemAttachmentUrl + @"""";
+                        string oldImgUrl = @"""cid:" + contentID + @"""";
+                        emailBody = Regex.Replace(emailBody, Regex.Escape(oldImgUrl), newImgUrl.Replace("$", "$$"), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                     }
                 }
             }
@@ -1371,9 +1371,9 @@ namespace Lorrevo.EmailSync
                     //replace html image source with filepath after the upload
                     if (!string.IsNullOrEmpty(itemAttachmentUrl) && !string.IsNullOrEmpty(contentID))
                     {
-                        string newIgmUrl = @"""" + itemAttachmentUrl + @"""";
-                        string oldIgmUrl = @"""" + @"cid:" + contentID + @"""";
-                        emailBody = Regex.Replace(emailBody, Regex.Escape(oldIgmUrl), newIgmUrl.Replace("$", "$$"), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                        string newImgUrl = @"""" + itemAttachmentUrl + @"""";
+                        string oldImgUrl = @"""" + @"cid:" + contentID + @"""";
+                        emailBody = Regex.Replace(emailBody, Regex.Escape(oldImgUrl), newImgUrl.Replace("$", "$$"), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                     }
                 }
             }
@@ -1522,11 +1522,11 @@ namespace Lorrevo.EmailSync
                     fieldInfoArray = fileFieldInfoList.ToArray();
                 }
 
-                Lorrevo.EmailSync.SPCopySvc.CopyResult[] recfieldInfoArray = { new Lorrevo.EmailSync.SPCopySvc.CopyResult() };
-                uint copyResult = copyService.CopyIntoItems(newFileName, destinationUrls, fieldInfoArray, fileBytes, out recfieldInfoArray);
-                if (copyResult == 0 && recfieldInfoArray.Length > 0)
+                Lorrevo.EmailSync.SPCopySvc.CopyResult[] results;
+                uint copyResult = copyService.CopyIntoItems(newFileName, destinationUrls, fieldInfoArray, fileBytes, out results);
+                if (copyResult == 0 && results.Length > 0)
                 {
-                    Lorrevo.EmailSync.SPCopySvc.CopyResult cpResult = recfieldInfoArray[0];
+                    Lorrevo.EmailSync.SPCopySvc.CopyResult cpResult = results[0];
                     if (cpResult.ErrorMessage == null)
                     {
                         fileCopyUrl = cpResult.DestinationUrl;
