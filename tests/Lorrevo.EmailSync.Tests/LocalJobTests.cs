@@ -10,7 +10,7 @@ using Application = Microsoft.Office.Interop.Outlook.Application;
 namespace Lorrevo.EmailSync.Tests
 {
     /// <summary>
-    /// The jobs that need no SharePoint server: J1 to J8 and J17.
+    /// The jobs that need no SharePoint server.
     /// </summary>
     public class LocalJobTests
     {

@@ -15,7 +15,7 @@ using Attachment = Microsoft.Office.Interop.Outlook.Attachment;
 namespace Lorrevo.EmailSync.Tests
 {
     /// <summary>
-    /// The jobs that run against the stand-in SharePoint server: J9 to J16.
+    /// The jobs that run against the stand-in SharePoint server.
     /// </summary>
     public class SharePointJobTests
     {
@@ -33,7 +33,7 @@ namespace Lorrevo.EmailSync.Tests
             Assert.Equal("a.txt", Utility.GetListItemAttachmentTable(profile, listService, item).Keys.Single());
 
             CopyResult[] results;
-            Utility.GetSharePointCopyService(profile).CopyIntoItems("b.txt", new[] { "http://127.0.0.1/sites/mail/Documents/j9.txt" }, new[] { new FieldInformation() }, Bytes, out results);
+            Utility.GetSharePointCopyService(profile).CopyIntoItems("b.txt", new[] { "http://127.0.0.1/sites/mail/Documents/b.txt" }, new[] { new FieldInformation() }, Bytes, out results);
             Assert.Equal(CopyErrorCode.Success, results.Single().ErrorCode);
         }
 
