@@ -22,6 +22,7 @@ namespace Lorrevo.EmailSync
     public static partial class Utility
     {
         const string PR_ATTACH_CONTENT_ID = "http://schemas.microsoft.com/mapi/proptag/0x3712001E";
+        const string PR_SMTP_ADDRESS = @"http://schemas.microsoft.com/mapi/proptag/0x39FE001E";
         const int MaxEmailSize = 2000000; //Maximum number of characters of an email body
 
         private static bool[] s_LegalFileNameChars = {
@@ -692,7 +693,7 @@ namespace Lorrevo.EmailSync
             ListItem item = GetListItemByQuery(profile, context, sbCamlQuery.ToString());
             if (item == null)
             {
-                Logger.LogVerbose("Did not find item based on thread topic: " + threadTopic + " (" + DateTime.Now.ToString() + @" vs " + receivedTime.AddDays(-90).Date.ToString());
+                Logger.LogVerbose("Did not find item based on thread topic: " + threadTopic + " (" + DateTime.Now.ToString() + @" vs " + receivedTime90days.ToString());
             }
 
             return item;
@@ -726,7 +727,7 @@ namespace Lorrevo.EmailSync
             ListItem item = GetListItemByQuery(profile, context, sbCamlQuery.ToString());
             if (item == null)
             {
-                Logger.LogVerbose("Did not find document set based on thread topic: " + threadTopic + " (" + DateTime.Now.ToString() + @" vs " + receivedTime.AddDays(-90).Date.ToString());
+                Logger.LogVerbose("Did not find document set based on thread topic: " + threadTopic + " (" + DateTime.Now.ToString() + @" vs " + receivedTime90days.ToString());
             }
 
             return item;
@@ -1443,21 +1444,16 @@ namespace Lorrevo.EmailSync
             {
                 Byte[] fileBytes = File.ReadAllBytes(filePath);
                 FileInfo fileInfo = new FileInfo(filePath);
-                string attachmentUrl = null;
-
 
                 try
                 {
-                    attachmentUrl = listService.AddAttachment(profile.SharePointListInfo.ListTitle, itemId, newFileName, fileBytes);
-
-                    return attachmentUrl;
+                    return listService.AddAttachment(profile.SharePointListInfo.ListTitle, itemId, newFileName, fileBytes);
                 }
                 catch
                 {
                     newFileName = Utility.CreateUniqueFileName(Path.GetFileNameWithoutExtension(newFileName), fileInfo.Extension);
 
-                    attachmentUrl = listService.AddAttachment(profile.SharePointListInfo.ListTitle, itemId, newFileName, fileBytes);
-                    return attachmentUrl;
+                    return listService.AddAttachment(profile.SharePointListInfo.ListTitle, itemId, newFileName, fileBytes);
                 }
                 finally
                 {
@@ -1781,8 +1777,6 @@ namespace Lorrevo.EmailSync
         /// <returns>SMTP address of the sender of the e-mail</returns>
         public static string GetSenderSMTPAddress(MailItem mail, Application application)
         {
-            const string PR_SMTP_ADDRESS = @"http://schemas.microsoft.com/mapi/proptag/0x39FE001E";
-
             const string PR_SENDER_ENTRYID = "http://schemas.microsoft.com/mapi/proptag/0x0C190102";
 
             if (mail == null || application == null)
@@ -1846,7 +1840,7 @@ namespace Lorrevo.EmailSync
 
                 PropertyAccessor pa = recip.PropertyAccessor;
 
-                return pa.GetProperty(@"http://schemas.microsoft.com/mapi/proptag/0x39FE001E") as string;
+                return pa.GetProperty(PR_SMTP_ADDRESS) as string;
             }
             catch (Exception exp)
             {
